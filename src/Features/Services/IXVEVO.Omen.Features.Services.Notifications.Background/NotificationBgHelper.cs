@@ -317,9 +317,9 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             }
         }
 
-        public void StartTimer(double pollDuration)
+        public void StartTimer(double pollDurationSeconds)
         {
-            this._pollDurationSeconds = pollDuration;
+            this._pollDurationSeconds = pollDurationSeconds;
             if (this._updateTimer == null)
             {
                 StartNewTimerInstance(this._pollDurationSeconds);

@@ -3,6 +3,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
     using System;
     using System.Threading.Tasks;
     using IXVEVO.Omen.Core.Background.Basic;
+    using IXVEVO.Omen.Core.Common.Events;
     using IXVEVO.Omen.Core.Common.Extensions;
     using IXVEVO.Omen.Core.Common.PipeUtility;
     using IXVEVO.Omen.Core.Common.Utilities;
@@ -177,7 +178,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             {
                 var notification = (Notification)source;
                 this.LogInfo($"UpdateNotifications: Sending request to SendToast");
-                this._notificationBgHelper.SendToast(notification, isPollingNotification: true);
+                this._notificationBgHelper.SendToast(notification, isUserNotification: true);
             }).ConfigureAwait(continueOnCapturedContext: false);
         }
 

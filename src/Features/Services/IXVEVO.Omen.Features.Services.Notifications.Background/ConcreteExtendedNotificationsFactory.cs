@@ -10,7 +10,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             {
                 return new WelcomeNotification();
             }
-            return new OmenCommonNotification();
+            return new EventBasedNotification();
         }
     }
 }

@@ -1,0 +1,9 @@
+namespace IXVEVO.Omen.Core.Common.Enums
+{
+    public enum ServerStack
+    {
+        prod,
+        itg,
+        dev,
+    }
+}

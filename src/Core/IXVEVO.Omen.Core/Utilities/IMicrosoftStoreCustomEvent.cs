@@ -1,0 +1,7 @@
+namespace IXVEVO.Omen.Core.Utilities
+{
+    public interface IMicrosoftStoreCustomEvent
+    {
+        void LogCustomEvent(string eventName);
+    }
+}

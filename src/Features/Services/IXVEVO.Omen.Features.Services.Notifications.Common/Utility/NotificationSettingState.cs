@@ -1,0 +1,12 @@
+namespace IXVEVO.Omen.Features.Services.Notifications.Utility
+{
+    /// <summary>
+    /// The operating system's toast setting for the app.
+    /// </summary>
+    public enum NotificationSettingState
+    {
+        ENABLED,
+        BLOCKEDFORAPPS,
+        BLOCKEDFORALL,
+    }
+}
