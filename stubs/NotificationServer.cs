@@ -54,26 +54,38 @@ namespace IXVEVO.Omen.Stubs
             while (this._listener.IsListening)
             {
                 var context = await this._listener.GetContextAsync();
-                using (var response = context.Response)
+                try
                 {
-                    var path = Path.Combine(this._dataFolder, context.Request.Url.AbsolutePath.Trim('/'));
-                    path = Path.HasExtension(path) ? path : path + ".json";
-                    if (!File.Exists(path))
-                    {
-                        response.StatusCode = (int)HttpStatusCode.NotFound;
-                        continue;
-                    }
-
-                    var body = File.ReadAllBytes(path);
-                    if (path.EndsWith(".json") && JToken.Parse(Encoding.UTF8.GetString(body)) is JArray items)
-                    {
-                        var query = HttpUtility.ParseQueryString(context.Request.Url.Query);
-                        var kept = items.Where(item => query.AllKeys.All(key => item[key] == null || item[key].Values<string>().Contains(query[key]) || item[key].ToString() == query[key]));
-                        body = Encoding.UTF8.GetBytes(new JArray(kept).ToString());
-                    }
-
-                    await response.OutputStream.WriteAsync(body);
+                    await this.RespondAsync(context);
                 }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"Notification server: {context.Request.Url}: {ex.Message}");
+                }
+            }
+        }
+
+        private async Task RespondAsync(HttpListenerContext context)
+        {
+            using (var response = context.Response)
+            {
+                var path = Path.Combine(this._dataFolder, context.Request.Url.AbsolutePath.Trim('/'));
+                path = Path.HasExtension(path) ? path : path + ".json";
+                if (!File.Exists(path))
+                {
+                    response.StatusCode = (int)HttpStatusCode.NotFound;
+                    return;
+                }
+
+                var body = File.ReadAllBytes(path);
+                if (path.EndsWith(".json") && JToken.Parse(Encoding.UTF8.GetString(body)) is JArray items)
+                {
+                    var query = HttpUtility.ParseQueryString(context.Request.Url.Query);
+                    var kept = items.Where(item => query.AllKeys.All(key => item[key] == null || item[key].Values<string>().Contains(query[key]) || item[key].ToString() == query[key]));
+                    body = Encoding.UTF8.GetBytes(new JArray(kept).ToString());
+                }
+
+                await response.OutputStream.WriteAsync(body);
             }
         }
     }

@@ -42,7 +42,7 @@ namespace IXVEVO.Omen.Tests
             var helper = TestEnvironment.Helper;
             Assert.True(helper._updateTimer.Enabled);
             Assert.NotNull(new NotificationRepositoryHelper().GetNotificationTemplateFromRepo("GALLERY", "GALLERY_NEW_IMAGE_COUNT"));
-            Assert.True(TestEnvironment.WaitFor(() => File.Exists(Path.Combine(SettingsFile.DataFolder, "notification.wav"))));
+            Assert.True(File.Exists(Path.Combine(SettingsFile.DataFolder, "notification.wav")));
             Assert.True(File.Exists(Path.Combine(SettingsFile.DataFolder, "notification-config.json")));
             Assert.True(File.Exists(NotificationSharedService.PublisherCachePath));
             foreach (var pipe in new[] { "IXVEVO.Omen.Background.UpdatePublisherCache", "IXVEVO.Omen.Background.SubmitShownAnalytics", "IXVEVO.Omen.Features.Services.Notifications.Background" })
@@ -123,7 +123,7 @@ namespace IXVEVO.Omen.Tests
 
             Assert.True(TestEnvironment.WaitFor(() => ToastNotificationManager.Shown.ContainsKey("c0ffee00")));
             Assert.Contains("sam.png", ToastNotificationManager.Shown["c0ffee00"].Content);
-            Assert.Equal("c0ffee00", TestEnvironment.Find(notification.ID).ToastTag);
+            Assert.True(TestEnvironment.WaitFor(() => TestEnvironment.Find(notification.ID)?.ToastTag == "c0ffee00"));
         }
 
         [Fact]
@@ -216,8 +216,8 @@ namespace IXVEVO.Omen.Tests
             ToastNotificationManager.Shown["cancel-0"].RaiseDismissed(ToastDismissalReason.UserCanceled);
             ToastNotificationManager.Shown["failed-0"].RaiseFailed();
 
-            Assert.True(TestEnvironment.WaitFor(() => TestEnvironment.HasState("clicked-11", (int)(NotificationSF.Dismiss | NotificationSF.Analyticssubmitted))));
-            Assert.True(AnalyticsRow("clicked-11").DismissTimestamp > 0);
+            Assert.True(TestEnvironment.WaitFor(() => AnalyticsRow("clicked-11")?.DismissTimestamp > 0));
+            Assert.True(TestEnvironment.HasState("clicked-11", (int)(NotificationSF.Dismiss | NotificationSF.Analyticssubmitted)));
             Assert.True(TestEnvironment.HasState("cancel-011", (int)NotificationSF.Dismiss));
             Assert.True(AnalyticsRow("cancel-011").DismissTimestamp > 0);
             Assert.True(TestEnvironment.HasState("failed-011", (int)NotificationSF.BlockedSFMask));

@@ -19,6 +19,7 @@ namespace IXVEVO.Omen.Tests
     using IXVEVO.Omen.Features.Services.Notifications.Common.Utilities;
     using IXVEVO.Omen.Stubs;
     using Newtonsoft.Json;
+    using Newtonsoft.Json.Linq;
 
     /// <summary>
     /// One data folder, one stub notification server and one Entry for the whole test run, as the background service has.
@@ -31,6 +32,11 @@ namespace IXVEVO.Omen.Tests
         {
             var entry = new Entry();
             entry.Initial();
+
+            // the start-up downloads and syncs run on their own: let them end before a test changes what they use
+            WaitFor(() => File.Exists(Path.Combine(SettingsFile.DataFolder, "notification.wav"))
+                && SettingsFile.Get<JObject>("UserNotificationSettings", null) != null
+                && new NotificationRepositoryHelper().GetNotificationById("71aa0e3c-friend-request") != null);
             return entry;
         });
 
