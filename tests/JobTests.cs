@@ -62,10 +62,13 @@ namespace IXVEVO.Omen.Tests
             Assert.Contains("OMEN_NOTIFICATION_RECEIVED_PerformanceTips", StoreCustomEventLogger.Events);
             Assert.True(new OCCCommonStore().LastToastNotificationSeenTimestamp > 0);
 
-            // polled just now: the next power event does not query again
-            ToastNotificationManager.Shown.Clear();
-            await TestEnvironment.Helper.SendToastNotification();
-            Assert.Empty(ToastNotificationManager.Shown);
+            // polled just now: the next power event does not query again; once the poll duration has passed, it does
+            StoreCustomEventLogger.Events.Clear();
+            await Task.Run(TestEnvironment.Helper.SendToastNotification);
+            Assert.Empty(StoreCustomEventLogger.Events);
+            new OCCCommonStore().LastToastNotificationSeenTimestamp = DateTimeOffset.UtcNow.AddHours(-5).ToUnixTimeSeconds();
+            await Task.Run(TestEnvironment.Helper.SendToastNotification);
+            Assert.Contains("OMEN_NOTIFICATION_RECEIVED_PerformanceTips", StoreCustomEventLogger.Events);
         }
 
         [Fact]

@@ -243,7 +243,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
                         LogInfo($"SendToastNotification: NotificationMutex Owned with id: {NotificationConstants.NOTIFICATION_MUTEX_GUID}");
                         if (IsNotificationPollEligible())
                         {
-                            await QueryNotificationServer();
+                            QueryNotificationServer().GetAwaiter().GetResult();
                             ShowNotificationBasedOnFocusAssistState();
                         }
 
