@@ -72,23 +72,23 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public void J2_NoPollWithinTheSilentPeriodAfterFirstLogon()
+        public async Task J2_NoPollWithinTheSilentPeriodAfterFirstLogon()
         {
             Environment.SetEnvironmentVariable("OMEN_FIRST_LOGON", DateTime.UtcNow.ToString("o"));
 
-            TestEnvironment.Helper.SendToastNotification().Wait();
+            await Task.Run(TestEnvironment.Helper.SendToastNotification);
 
             Assert.Empty(ToastNotificationManager.Shown);
             Assert.Equal(0, new OCCCommonStore().LastToastNotificationSeenTimestamp);
         }
 
         [Fact]
-        public void J2_PollDeletesExpiredAndSubmitsPendingAnalytics()
+        public async Task J2_PollDeletesExpiredAndSubmitsPendingAnalytics()
         {
             TestEnvironment.Store("expired-2", change: n => n.ExpiryTimeStamp = 1);
             TestEnvironment.Store("dismiss-2", state: (int)NotificationSF.Dismiss);
 
-            TestEnvironment.Helper.SendToastNotification().Wait();
+            await Task.Run(TestEnvironment.Helper.SendToastNotification);
 
             Assert.Null(TestEnvironment.Find("expired-2"));
             Assert.True(TestEnvironment.HasState("dismiss-2", (int)NotificationSF.Analyticssubmitted));
