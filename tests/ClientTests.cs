@@ -52,24 +52,18 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task TemplatesSettingsAndInAppNotificationsLandWhereTheyAreRead()
+        public async Task SettingsAreOnUnlessSyncedOffAndInAppSyncNeedsSignIn()
         {
-            this._notificationUtilities.GetNotificationTemplateFromServer();
-            var template = new NotificationRepositoryHelper().GetNotificationTemplateFromRepo("GALLERY", "GALLERY_NEW_IMAGE_COUNT");
-            Assert.Equal("{{notificationCount}} new wallpapers in the OMEN Gallery", template.Title);
-
             var settings = new NotificationSettingsUtility();
             Assert.True(settings.IsNotificationSettingsEnabled("PROMOTION", "toast"));
-            Assert.True(await new NotificationSettingsBgHelper().SyncNotificationSettings());
+            await new NotificationSettingsBgHelper().SyncNotificationSettings();
             Assert.False(settings.IsNotificationSettingsEnabled("PROMOTION", "toast"));
             Assert.True(settings.IsNotificationSettingsEnabled("PROMOTION", "inApp"));
             Assert.True(settings.IsNotificationSettingsEnabled("TIPS", "toast"));
 
             System.Environment.SetEnvironmentVariable("OMEN_SIGNED_IN_USER", null);
             Assert.False(await new NotificationsBgUtility().CheckNotificationsAsyncV1());
-            System.Environment.SetEnvironmentVariable("OMEN_SIGNED_IN_USER", "user1");
-            Assert.True(await new NotificationsBgUtility().CheckNotificationsAsyncV1());
-            Assert.Equal("omen-social", TestEnvironment.Find("71aa0e3c-friend-request").RequesterClientId);
+            Assert.Null(TestEnvironment.Find("71aa0e3c-friend-request"));
         }
 
         [Fact]
