@@ -6,6 +6,7 @@ namespace IXVEVO.Omen.Tests
     using System.Threading.Tasks;
     using IXVEVO.Omen.Core.Common.Events;
     using IXVEVO.Omen.Core.Common.Events.Mediator;
+    using IXVEVO.Omen.Core.Common.JSON;
     using IXVEVO.Omen.Core.Common.PipeUtility;
     using Xunit;
 
@@ -24,6 +25,7 @@ namespace IXVEVO.Omen.Tests
             Assert.True(TestEnvironment.WaitFor(() => received.Count == 2));
             Assert.Contains(42, received.OfType<int>());
             Assert.Contains("remote-id", received.OfType<string>());
+            Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() => PipeMessage.Deserialize("{\"Type\": \"System.Uri, System.Private.Uri\", \"Value\": \"http://localhost/\"}"));
         }
 
         [Fact]

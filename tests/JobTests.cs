@@ -141,6 +141,7 @@ namespace IXVEVO.Omen.Tests
             Assert.Equal(gallery.ID, badge.Single().ID);
             Assert.True(TestEnvironment.WaitFor(() => ToastNotificationManager.Shown.ContainsKey(gallery.ToastTag)));
             Assert.True(NotificationConfigAccess.NewlyAddedWallpaperTimestampKey > 0);
+            Assert.InRange(gallery.ExpiryTimeStamp, DateTimeOffset.Now.AddDays(3).ToUnixTimeSeconds() - 60, DateTimeOffset.Now.AddDays(3).ToUnixTimeSeconds());
 
             // within a day a new count refreshes the same notification and sends no new badge
             await new SecurePipeClient("IXVEVO.Omen.Background.NewWallpaperCount").SendMsgAsync(5);
@@ -197,14 +198,15 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public void J10_LoadedConfigRestartsThePollTimerAndStoresTheFullscreenFlag()
+        public void J10_LoadedConfigRestartsThePollTimerAndStoresItsFlags()
         {
-            var config = JObject.Parse("{ \"OmenToastNotification\": { \"PollFrequencySec\": 120, \"BlockInFullscreenMode\": true } }");
+            var config = JObject.Parse("{ \"OmenToastNotification\": { \"PollFrequencySec\": 120, \"BlockInFullscreenMode\": true, \"MicrosoftCustomEventEnabled\": false } }");
 
             CustomEventHandler.Raise(null, new ConfigEventArg { EventArg = config });
 
             Assert.True(TestEnvironment.WaitFor(() => TestEnvironment.Helper._updateTimer.Interval == 120000));
             Assert.True(NotificationStore.NotificationBlockInFullscreenModeEnabled);
+            Assert.True(TestEnvironment.WaitFor(() => !NotificationStore.NotificationMSCustomEventsEnabled));
         }
 
         [Fact]

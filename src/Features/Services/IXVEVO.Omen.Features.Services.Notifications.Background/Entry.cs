@@ -255,6 +255,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
                     // check for Microsoft custom events flag
                     try
                     {
+                        this.SetCustomEventFlagFromConfig(config);
                         this.LogInfo($"{nameof(ConfigLoaded_eventHandler)}: Microsoft custom event config value - {NotificationStore.NotificationMSCustomEventsEnabled}");
                     }
                     catch (Exception ex)

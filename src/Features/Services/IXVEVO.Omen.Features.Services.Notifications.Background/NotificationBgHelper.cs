@@ -543,7 +543,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
                 ActiveFromTimestamp = DateTimeOffset.Now.ToUnixTimeSeconds(),
                 Category = "GALLERY",
                 SubCategory = "GALLERY_NEW_IMAGE_COUNT",
-                ExpiryTimeStamp = DateTimeOffset.Now.AddDays(3).ToUnixTimeMilliseconds(),
+                ExpiryTimeStamp = DateTimeOffset.Now.AddDays(3).ToUnixTimeSeconds(),
                 Id = notification.ID,
                 NotificationType = Core.Common.Enums.NotificationType.InAppAndSysTray,
                 Message = null,
