@@ -19,7 +19,6 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
     using Microsoft.QueryStringDotNET;
     using Microsoft.Toolkit.Uwp.Notifications;
     using Newtonsoft.Json;
-    using NotificationCommon = IXVEVO.Omen.Features.Services.Notifications.Common;
     using Notification = IXVEVO.Omen.Features.Services.Notifications.Common.Models.Notification;
     using System;
     using System.Collections.Generic;
@@ -29,33 +28,32 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
     using System.Threading;
     using System.Threading.Tasks;
     using System.Timers;
-    using _Utilities = IXVEVO.Omen.Core.Utilities;
 
     internal class NotificationBgHelper
     {
-        private readonly IXVEVO.Omen.Core.Utilities.IOCCCommonStore _oCCCommonStore;
-        private readonly IXVEVO.Omen.Core.Utilities.IMicrosoftStoreCustomEvent _microsoftStoreCustomEvent;
+        private readonly IOCCCommonStore _oCCCommonStore;
+        private readonly IMicrosoftStoreCustomEvent _microsoftStoreCustomEvent;
 
         private double _pollDurationSeconds;
 
         internal System.Timers.Timer _updateTimer;
         internal System.Timers.Timer _focusAssistTimer;
 
-        private readonly IXVEVO.Omen.Features.Services.Notifications.Common.Repository.Interfaces.INotificationRepositoryHelper _notificationRepositoryHelper;
+        private readonly INotificationRepositoryHelper _notificationRepositoryHelper;
 
         private static readonly string _toastArgDismiss = "Toast_DoNothingDismiss";
 
-        private readonly double _pollDurationFocusAssist = IXVEVO.Omen.Features.Services.Notifications.Common.Utilities.NotificationConstants.POLL_FREQUENCY_FOCUS_ASSIST_SEC;
+        private readonly double _pollDurationFocusAssist = NotificationConstants.POLL_FREQUENCY_FOCUS_ASSIST_SEC;
         private readonly object _lockSendToastNotification = new object();
         private static readonly object _scheduleLockobj = new object();
 
-        private IXVEVO.Omen.Features.Services.Notifications.Common.Repository.ToastNotificationAnalyticsRepository _toastNotificationAnalyticsRepository;
-        private readonly IXVEVO.Omen.Features.Services.Notifications.Background.EventBasedNotification _eventBasedNotification;
-        private readonly IXVEVO.Omen.Features.Services.Notifications.Background.NotificationPriorityEngine.PriorityEngine _priorityEngine;
+        private ToastNotificationAnalyticsRepository _toastNotificationAnalyticsRepository;
+        private readonly EventBasedNotification _eventBasedNotification;
+        private readonly PriorityEngine _priorityEngine;
         private readonly INotificationsBgUtility _notificationsBgUtility;
-        private readonly IXVEVO.Omen.Features.Services.Notifications.Common.Utility.INotificationUtilitiesWrapper _notificationUtilities;
-        private readonly IXVEVO.Omen.Features.Services.Notifications.Common.INotificationAnalyticsWrapper _notificationAnalytics;
-        private readonly IXVEVO.Omen.Features.Services.Notifications.Common.Repository.Interfaces.IToastNotificationAnalyticsRepositoryWrapper _toastNotificationAnalyticsRepositoryHelper;
+        private readonly INotificationUtilitiesWrapper _notificationUtilities;
+        private readonly INotificationAnalyticsWrapper _notificationAnalytics;
+        private readonly IToastNotificationAnalyticsRepositoryWrapper _toastNotificationAnalyticsRepositoryHelper;
         private List<Notification> _reshowNotificationsList;
 
         private readonly string _galleryNewWallpaperFriendlyId = "GalleryNewWallpaper";
@@ -79,14 +77,14 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
         }
 
         public NotificationBgHelper(
-            IXVEVO.Omen.Core.Utilities.IOCCCommonStore commonStore,
-            IXVEVO.Omen.Core.Utilities.IMicrosoftStoreCustomEvent microsoftStoreCustomEvent,
+            IOCCCommonStore commonStore,
+            IMicrosoftStoreCustomEvent microsoftStoreCustomEvent,
             INotificationsBgUtility notificationsBgUtility,
-            IXVEVO.Omen.Features.Services.Notifications.Common.Utility.INotificationUtilitiesWrapper notificationUtilities,
-            IXVEVO.Omen.Features.Services.Notifications.Common.INotificationAnalyticsWrapper notificationAnalytics,
-            IXVEVO.Omen.Features.Services.Notifications.Common.Repository.Interfaces.INotificationRepositoryHelper notificationRepositoryHelper,
-            IXVEVO.Omen.Features.Services.Notifications.Common.Repository.Interfaces.IToastNotificationAnalyticsRepositoryWrapper toastNotificationAnalyticsRepositoryHelper,
-            IXVEVO.Omen.Features.Services.Notifications.Background.NotificationPriorityEngine.PriorityEngine priorityEngine)
+            INotificationUtilitiesWrapper notificationUtilities,
+            INotificationAnalyticsWrapper notificationAnalytics,
+            INotificationRepositoryHelper notificationRepositoryHelper,
+            IToastNotificationAnalyticsRepositoryWrapper toastNotificationAnalyticsRepositoryHelper,
+            PriorityEngine priorityEngine)
         {
             this._oCCCommonStore = commonStore;
             this._microsoftStoreCustomEvent = microsoftStoreCustomEvent;
@@ -474,7 +472,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             {
                 isNewNotification = true;
                 string remoteId = Guid.NewGuid().ToString();
-                notification = new NotificationCommon.Models.Notification
+                notification = new Notification
                 {
                     ID = remoteId
                 };
@@ -515,7 +513,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
         {
             if (isNewNotification)
             {
-                var notificationList = new List<NotificationCommon.Models.Notification>() { notification };
+                var notificationList = new List<Notification>() { notification };
                 var notificationBadgeCountPipeClient = new SecurePipeClient("IXVEVO.Omen.Background.NotificationBadgeUpdate");
                 notificationBadgeCountPipeClient.SendMsgAsync(notificationList);
             }
@@ -545,7 +543,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
                 SubCategory = "GALLERY_NEW_IMAGE_COUNT",
                 ExpiryTimeStamp = DateTimeOffset.Now.AddDays(3).ToUnixTimeSeconds(),
                 Id = notification.ID,
-                NotificationType = Core.Common.Enums.NotificationType.InAppAndSysTray,
+                NotificationType = NotificationType.InAppAndSysTray,
                 Message = null,
                 Title = notificationTemplate == null ? notificationContent : notificationTemplate.Title.Replace("{{notificationCount}}", GetCountValue(newCount)),
                 FriendlyId = _galleryNewWallpaperFriendlyId,
@@ -633,14 +631,14 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             this._notificationUtilities.GetNotificationTemplateFromServer();
         }
 
-        internal string GetNotificationType(IXVEVO.Omen.Core.Common.Enums.NotificationType notificationType)
+        internal string GetNotificationType(NotificationType notificationType)
         {
             switch (notificationType)
             {
-                case IXVEVO.Omen.Core.Common.Enums.NotificationType.ToastAndInApp:
+                case NotificationType.ToastAndInApp:
                     return NotificationConstants.TOAST;
 
-                case IXVEVO.Omen.Core.Common.Enums.NotificationType.InAppAndSysTray:
+                case NotificationType.InAppAndSysTray:
                     return NotificationConstants.TOAST_AND_IN_APP;
 
                 default:
@@ -721,18 +719,18 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
                 this._notificationRepositoryHelper.InsertOrUpdate(notificationObj);
             }
 
-            Utility.NotificationSettingState state = NotificationBlockedSetting();
-            if (state == Utility.NotificationSettingState.BLOCKEDFORAPPS)
+            NotificationSettingState state = NotificationBlockedSetting();
+            if (state == NotificationSettingState.BLOCKEDFORAPPS)
             {
                 this._toastNotificationAnalyticsRepositoryHelper.UpdateToastBlockForOGHAnalytics(notificationObj.ID, DateTime.UtcNow.Ticks);
             }
-            else if (state == Utility.NotificationSettingState.BLOCKEDFORALL)
+            else if (state == NotificationSettingState.BLOCKEDFORALL)
             {
                 this._toastNotificationAnalyticsRepositoryHelper.UpdateToastBlockForAllAnalytics(notificationObj.ID, DateTime.UtcNow.Ticks);
             }
         }
 
-        internal virtual Utility.NotificationSettingState NotificationBlockedSetting()
+        internal virtual NotificationSettingState NotificationBlockedSetting()
         {
             return this._notificationUtilities.DetectNotificationBlockedSetting();
         }
@@ -1173,7 +1171,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
         private bool IsNotificationEligibleToShow(OmenNotification notification)
         {
-            if (!notification.NotificationType.HasFlag(IXVEVO.Omen.Core.Common.Enums.NotificationType.ToastAndInApp))
+            if (!notification.NotificationType.HasFlag(NotificationType.ToastAndInApp))
             {
                 return false;
             }

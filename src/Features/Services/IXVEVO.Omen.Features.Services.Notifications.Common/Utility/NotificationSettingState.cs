@@ -1,4 +1,4 @@
-namespace IXVEVO.Omen.Features.Services.Notifications.Utility
+namespace IXVEVO.Omen.Features.Services.Notifications.Common.Utility
 {
     /// <summary>
     /// The operating system's toast setting for the app.

@@ -13,7 +13,6 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Common.Utility
     using IXVEVO.Omen.Features.Services.Notifications.Common.Models;
     using IXVEVO.Omen.Features.Services.Notifications.Common.Repository;
     using IXVEVO.Omen.Features.Services.Notifications.Common.Utilities;
-    using IXVEVO.Omen.Features.Services.Notifications.Utility;
     using IXVEVO.Omen.Stubs;
     using Microsoft.Toolkit.Uwp.Notifications;
     using Newtonsoft.Json;
