@@ -161,9 +161,9 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
         private void ReceiveGalleryMessage(object msg)
         {
-            if (msg != null && msg is int wallPaperCount)
+            if (msg != null && msg is int wallpaperCount)
             {
-                this._notificationBgHelper.CreateNewlyAddedImageCountNotification(wallPaperCount);
+                this._notificationBgHelper.CreateNewlyAddedImageCountNotification(wallpaperCount);
                 this._notificationBgHelper.ShowNotificationBasedOnFocusAssistState();
                 this.UpdatePublisherCache(new object());
             }

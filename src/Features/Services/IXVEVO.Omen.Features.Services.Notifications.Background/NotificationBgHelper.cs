@@ -31,7 +31,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
     internal class NotificationBgHelper
     {
-        private readonly IOCCCommonStore _oCCCommonStore;
+        private readonly IOCCCommonStore _commonStore;
         private readonly IMicrosoftStoreCustomEvent _microsoftStoreCustomEvent;
 
         private double _pollDurationSeconds;
@@ -57,9 +57,9 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
         private List<Notification> _reshowNotificationsList;
 
         private readonly string _galleryNewWallpaperFriendlyId = "GalleryNewWallpaper";
-        private const int CHAR_LENGTH = 8;
+        private const int TOAST_TAG_LENGTH = 8;
 
-        public virtual bool ShouldEnableWelcomeNotification => this._notificationUtilities.ShouldEnableWelcomeNotifcation();
+        public virtual bool ShouldEnableWelcomeNotification => this._notificationUtilities.ShouldEnableWelcomeNotification();
 
         public virtual bool ShouldEnableUserNotification => FeatureToggle.Instance.ShouldEnableUserNotification();
 
@@ -86,7 +86,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             IToastNotificationAnalyticsRepositoryWrapper toastNotificationAnalyticsRepositoryHelper,
             PriorityEngine priorityEngine)
         {
-            this._oCCCommonStore = commonStore;
+            this._commonStore = commonStore;
             this._microsoftStoreCustomEvent = microsoftStoreCustomEvent;
             this._notificationsBgUtility = notificationsBgUtility;
             this._notificationUtilities = notificationUtilities;
@@ -134,11 +134,11 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
         public List<Notification> GetEligibleReshowNotifications(List<Notification> notificationsList)
         {
             OMENEventSource.Log.Info("Inside GetEligibleReshowNotifications.");
-            List<Notification> emptyList = null;
+            List<Notification> eligibleNotifications = null;
 
             if (notificationsList.Count > 0)
             {
-                emptyList = new List<Notification>();
+                eligibleNotifications = new List<Notification>();
 
                 foreach (var notification in notificationsList)
                 {
@@ -154,14 +154,14 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
                             if (lastToastTime < toastTimeStamp.Ticks)
                             {
-                                emptyList.Add(notification);
+                                eligibleNotifications.Add(notification);
                             }
                         }
                     }
                 }
             }
 
-            return emptyList;
+            return eligibleNotifications;
         }
 
         public long GetReshowTimeDuration(bool isForceReshow, long reShowTimeDuration)
@@ -207,7 +207,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             }
             if (String.IsNullOrEmpty(omenNotification.ToastTag))
             {
-                omenNotification.ToastTag = omenNotification.Id.Substring(0, Math.Min(omenNotification.Id.Length, CHAR_LENGTH));
+                omenNotification.ToastTag = omenNotification.Id.Substring(0, Math.Min(omenNotification.Id.Length, TOAST_TAG_LENGTH));
             }
 
             if (String.IsNullOrEmpty(omenNotification.FriendlyId))
@@ -407,7 +407,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
                     if (String.IsNullOrEmpty(on.ToastTag))
                     {
-                        on.ToastTag = on.Id.Substring(0, Math.Min(on.Id.Length, CHAR_LENGTH));
+                        on.ToastTag = on.Id.Substring(0, Math.Min(on.Id.Length, TOAST_TAG_LENGTH));
                     }
 
                     if (String.IsNullOrEmpty(on.FriendlyId))
@@ -561,7 +561,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
         internal string GetAppLogoUrl()
         {
-            if (this._oCCCommonStore.CurrentStack != ServerStack.prod)
+            if (this._commonStore.CurrentStack != ServerStack.prod)
             {
                 return "https://itg-cms.example/notification/App_Logo.png";
             }
@@ -584,7 +584,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             }
             if (String.IsNullOrEmpty(omenNotification.ToastTag))
             {
-                omenNotification.ToastTag = omenNotification.Id.Substring(0, Math.Min(omenNotification.Id.Length, CHAR_LENGTH));
+                omenNotification.ToastTag = omenNotification.Id.Substring(0, Math.Min(omenNotification.Id.Length, TOAST_TAG_LENGTH));
             }
 
             if (String.IsNullOrEmpty(omenNotification.FriendlyId))
@@ -781,7 +781,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
         internal bool CheckNotificationSettingsEnabled(Notification notificationObj)
         {
-            if (IsUserLoggidIn() && ShouldEnableUserNotification && !IsNotificationSettingsEligible(notificationObj))
+            if (IsUserLoggedIn() && ShouldEnableUserNotification && !IsNotificationSettingsEligible(notificationObj))
             {
                 LogInfo("CheckNotificationSettingsEnabled Blocked by Notification Settings for category: " + notificationObj.Category);
                 return false;
@@ -844,7 +844,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
         {
             if (notificationObj.Category == "GALLERY" && isUserNotification)
             {
-                if (this._oCCCommonStore.CurrentStack != ServerStack.prod)
+                if (this._commonStore.CurrentStack != ServerStack.prod)
                 {
                     return "https://itg-cms.example/notification/App_Logo.png";
                 }
@@ -895,7 +895,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             return ToastTag.LogoImageOnly;
         }
 
-        internal virtual bool IsUserLoggidIn()
+        internal virtual bool IsUserLoggedIn()
         {
             return this._notificationUtilities.IsUserLoggedIn();
         }
@@ -909,7 +909,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
         {
             if (String.IsNullOrEmpty(notificationObj.ToastTag))
             {
-                notificationObj.ToastTag = notificationObj.ID.Substring(0, Math.Min(notificationObj.ID.Length, CHAR_LENGTH));
+                notificationObj.ToastTag = notificationObj.ID.Substring(0, Math.Min(notificationObj.ID.Length, TOAST_TAG_LENGTH));
             }
 
             if (String.IsNullOrEmpty(notificationObj.FriendlyId))
@@ -962,14 +962,14 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             }
         }
 
-        private void StartScheduleTimer(double pollDuration)
+        private void StartScheduleTimer(double scheduleDurationSeconds)
         {
-            pollDuration += NotificationConstants.DELAY_SEC;
-            var timerFlashTypeActive = new System.Timers.Timer(TimeSpan.FromSeconds(pollDuration).TotalMilliseconds);
-            timerFlashTypeActive.Elapsed += ScheduleTimeElapsed;
-            timerFlashTypeActive.AutoReset = false;
-            timerFlashTypeActive.Enabled = true;
-            timerFlashTypeActive.Start();
+            scheduleDurationSeconds += NotificationConstants.DELAY_SEC;
+            var scheduleTimer = new System.Timers.Timer(TimeSpan.FromSeconds(scheduleDurationSeconds).TotalMilliseconds);
+            scheduleTimer.Elapsed += ScheduleTimeElapsed;
+            scheduleTimer.AutoReset = false;
+            scheduleTimer.Enabled = true;
+            scheduleTimer.Start();
         }
 
         private void ScheduleTimeElapsed(object sender, ElapsedEventArgs e)
@@ -1192,15 +1192,15 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             return true;
         }
 
-        private void StartNewTimerInstance(double pollDurationHrs)
+        private void StartNewTimerInstance(double pollDurationSeconds)
         {
-            this._updateTimer = new System.Timers.Timer(TimeSpan.FromSeconds(pollDurationHrs).TotalMilliseconds);
+            this._updateTimer = new System.Timers.Timer(TimeSpan.FromSeconds(pollDurationSeconds).TotalMilliseconds);
             this._updateTimer.Elapsed += PollTimeElapsed;
         }
 
-        private void StartNewFocusAssistTimerInstance(double pollDurationHrs)
+        private void StartNewFocusAssistTimerInstance(double pollDurationSeconds)
         {
-            this._focusAssistTimer = new System.Timers.Timer(TimeSpan.FromSeconds(pollDurationHrs).TotalMilliseconds);
+            this._focusAssistTimer = new System.Timers.Timer(TimeSpan.FromSeconds(pollDurationSeconds).TotalMilliseconds);
             this._focusAssistTimer.Elapsed += FocusAssistTimerElapsed;
         }
 
@@ -1220,7 +1220,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
         private void UpdateLastNotificationPollTimeStamp()
         {
-            this._oCCCommonStore.LastToastNotificationSeenTimestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
+            this._commonStore.LastToastNotificationSeenTimestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
         }
 
         private void PollTimeElapsed(object sender, ElapsedEventArgs e)
@@ -1247,13 +1247,13 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
                     return false;
                 }
 
-                if (this._oCCCommonStore.LastToastNotificationSeenTimestamp == 0)
+                if (this._commonStore.LastToastNotificationSeenTimestamp == 0)
                 {
-                    LogInfo($"{nameof(IsNotificationPollEligible)}:NotificationPollEligible LastToastNotificationSeenTimestamp: {this._oCCCommonStore.LastToastNotificationSeenTimestamp}");
+                    LogInfo($"{nameof(IsNotificationPollEligible)}:NotificationPollEligible LastToastNotificationSeenTimestamp: {this._commonStore.LastToastNotificationSeenTimestamp}");
                     return true;
                 }
 
-                timeSinceWindowsFirstLogin = DateTime.UtcNow.Subtract(this._notificationsBgUtility.ConvertSecondsToDateTime(this._oCCCommonStore.LastToastNotificationSeenTimestamp));
+                timeSinceWindowsFirstLogin = DateTime.UtcNow.Subtract(this._notificationsBgUtility.ConvertSecondsToDateTime(this._commonStore.LastToastNotificationSeenTimestamp));
                 LogInfo($"{nameof(IsNotificationPollEligible)}: Duration since last poll: {timeSinceWindowsFirstLogin.TotalSeconds}");
                 LogInfo($"{nameof(IsNotificationPollEligible)}: Poll Duration {this._pollDurationSeconds}");
                 if (timeSinceWindowsFirstLogin.TotalSeconds >= this._pollDurationSeconds)

@@ -43,7 +43,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Common.Utility
 
         string GetAvatarPath(string avatarName);
 
-        bool ShouldEnableWelcomeNotifcation();
+        bool ShouldEnableWelcomeNotification();
 
         bool IsTwentyFourHoursPassed(long unixSeconds);
     }
@@ -181,7 +181,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Common.Utility
             return Path.Combine(SettingsFile.DataFolder, "avatars", avatarName ?? string.Empty);
         }
 
-        public bool ShouldEnableWelcomeNotifcation()
+        public bool ShouldEnableWelcomeNotification()
         {
             return SettingsFile.Get("WelcomeNotificationEnabled", true);
         }
