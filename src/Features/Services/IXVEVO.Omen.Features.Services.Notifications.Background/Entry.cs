@@ -161,7 +161,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
         private void ReceiveGalleryMessage(object msg)
         {
-            if (msg != null && msg is int wallpaperCount)
+            if (msg is int wallpaperCount)
             {
                 this._notificationBgHelper.CreateNewlyAddedImageCountNotification(wallpaperCount);
                 this._notificationBgHelper.ShowNotificationBasedOnFocusAssistState();
@@ -177,7 +177,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             _ = Task.Run(() =>
             {
                 var notification = (Notification)source;
-                this.LogInfo($"UpdateNotifications: Sending request to SendToast");
+                this.LogInfo("UpdateNotifications: Sending request to SendToast");
                 this._notificationBgHelper.SendToast(notification, isUserNotification: true);
             }).ConfigureAwait(continueOnCapturedContext: false);
         }

@@ -96,8 +96,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             this._priorityEngine = priorityEngine;
 
             // Open Pipe server to update shown Analytics
-            var pipeServerUpdateShownAnalytics = new SecurePipeServerV2("IXVEVO.Omen.Background.SubmitShownAnalytics", SubmitShownAnalytics, false, 3);
-            pipeServerUpdateShownAnalytics.StartServer();
+            new SecurePipeServerV2("IXVEVO.Omen.Background.SubmitShownAnalytics", SubmitShownAnalytics, false, 3).StartServer();
 
             _eventBasedNotification = new EventBasedNotification();
             EventAggregator.GetEvent<PriorityEngineEvent>().Subscribe(SendToastHandler);
@@ -148,11 +147,9 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
 
                         if (((notification.State & (int)NotificationSF.AnalyticsRequired) != (int)NotificationSF.AnalyticsRequired) || notification.ForceReshow)
                         {
-                            var lastToastTime = notification.ToastTimeStamp;
-                            var toastTimeStamp = DateTime.UtcNow;
-                            toastTimeStamp = toastTimeStamp.AddSeconds(-reshowTimeDuration);
+                            var toastTimeStamp = DateTime.UtcNow.AddSeconds(-reshowTimeDuration);
 
-                            if (lastToastTime < toastTimeStamp.Ticks)
+                            if (notification.ToastTimeStamp < toastTimeStamp.Ticks)
                             {
                                 eligibleNotifications.Add(notification);
                             }
@@ -471,10 +468,9 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
             if (notification == null && CheckNewlyAddedWallpaperTimestampKeyValid())
             {
                 isNewNotification = true;
-                string remoteId = Guid.NewGuid().ToString();
                 notification = new Notification
                 {
-                    ID = remoteId
+                    ID = Guid.NewGuid().ToString()
                 };
                 CreateNewWallpaperNotification(notification, notificationTemplate, notificationContent, newCount);
             }
@@ -1095,7 +1091,7 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
                     Notification notificationObj = this._notificationRepositoryHelper.GetNotificationById(remoteId);
                     if ((notificationObj.State & (int)NotificationSF.BlockedSFMask) != (int)NotificationSF.BlockedSFMask)
                     {
-                        notificationObj.State |= Convert.ToInt32(NotificationSF.BlockedSFMask);
+                        notificationObj.State |= (int)NotificationSF.BlockedSFMask;
                         this._notificationAnalytics.SubmitAnalytics(notificationObj, this._microsoftStoreCustomEvent);
                         this._notificationRepositoryHelper.InsertOrUpdate(notificationObj);
                         LogInfo("ToastFailedCallBack: Blocked Notification analytics submitted to MS from background for ID : " + remoteId);
@@ -1159,10 +1155,10 @@ namespace IXVEVO.Omen.Features.Services.Notifications.Background
         internal void SubmitDismissAnalytics(NotificationSF stateToStore, string remoteId)
         {
             Notification notificationObj = this._notificationRepositoryHelper.GetNotificationById(remoteId);
-            LogInfo($"{nameof(ToastDismissedCallBack)}: ToastDismissedCallBack State to store : {Convert.ToInt32(stateToStore)}");
+            LogInfo($"{nameof(ToastDismissedCallBack)}: ToastDismissedCallBack State to store : {(int)stateToStore}");
             if ((notificationObj.State & (int)NotificationSF.AnalyticsRequiredMask) != (int)NotificationSF.AnalyticsRequiredMask)
             {
-                notificationObj.State |= Convert.ToInt32(stateToStore);
+                notificationObj.State |= (int)stateToStore;
                 this._notificationAnalytics.SubmitAnalytics(notificationObj, this._microsoftStoreCustomEvent);
                 this._notificationRepositoryHelper.InsertOrUpdate(notificationObj);
                 LogInfo("ToastDismissedCallBack: ToastDismissedCallBack Notification analytics submitted to MS from background for ID : " + remoteId);
