@@ -37,7 +37,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J1_InitialStartsEveryPart()
+        public async Task InitialStartsEveryPart()
         {
             var helper = TestEnvironment.Helper;
             Assert.True(helper._updateTimer.Enabled);
@@ -52,7 +52,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J2_PowerEventPollsTheServerAndToastsWhatIsNew()
+        public async Task PowerEventPollsTheServerAndToastsWhatIsNew()
         {
             TestEnvironment.Entry.PowerEvent(null);
 
@@ -72,7 +72,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J2_NoPollWithinTheSilentPeriodAfterFirstLogon()
+        public async Task NoPollWithinTheSilentPeriodAfterFirstLogon()
         {
             Environment.SetEnvironmentVariable("OMEN_FIRST_LOGON", DateTime.UtcNow.ToString("o"));
 
@@ -83,7 +83,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J2_PollDeletesExpiredAndSubmitsPendingAnalytics()
+        public async Task PollDeletesExpiredAndSubmitsPendingAnalytics()
         {
             TestEnvironment.Store("expired-2", change: n => n.ExpiryTimeStamp = 1);
             TestEnvironment.Store("dismiss-2", state: (int)NotificationSF.Dismiss);
@@ -96,7 +96,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public void J3_UnlockReshowsWhatIsDueAgain()
+        public void UnlockReshowsWhatIsDueAgain()
         {
             var longAgo = DateTime.UtcNow.AddDays(-2).Ticks;
             TestEnvironment.Store("reshow-due", state: (int)NotificationSF.Shown, change: n => (n.ToastTimeStamp, n.RepeatCount) = (longAgo, -1));
@@ -109,7 +109,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J4_ForegroundNotificationIsToastedAsAUserNotification()
+        public async Task ForegroundNotificationIsToastedAsAUserNotification()
         {
             var notification = new Notification
             {
@@ -130,7 +130,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J5_WallpaperCountCreatesTheGalleryNotification()
+        public async Task WallpaperCountCreatesTheGalleryNotification()
         {
             await new SecurePipeClient("IXVEVO.Omen.Background.NewWallpaperCount").SendMsgAsync(120);
 
@@ -150,7 +150,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J6_UnseenCountGoesToThePublisherCacheAndThePipe()
+        public async Task UnseenCountGoesToThePublisherCacheAndThePipe()
         {
             TestEnvironment.Store("unseen-1");
             TestEnvironment.Store("unseen-2");
@@ -164,7 +164,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J7_ShownToastIsRecorded()
+        public async Task ShownToastIsRecorded()
         {
             TestEnvironment.Store("welcome-7", "WELCOME");
 
@@ -178,7 +178,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J8_SyncedSettingsHoldBackASwitchedOffCategory()
+        public async Task SyncedSettingsHoldBackASwitchedOffCategory()
         {
             await new SecurePipeClient("IXVEVO.Omen.Background.UserNotificationSettings").SendMsgAsync("signed in");
             Assert.True(TestEnvironment.WaitFor(() => SettingsFile.Get<JObject>("UserNotificationSettings", null) != null));
@@ -190,7 +190,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public async Task J9_InAppNotificationsAreSynced()
+        public async Task InAppNotificationsAreSynced()
         {
             await new SecurePipeClient("IXVEVO.Omen.Background.SyncUserNotifications").SendMsgAsync("sync");
 
@@ -198,7 +198,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public void J10_LoadedConfigRestartsThePollTimerAndStoresItsFlags()
+        public void LoadedConfigRestartsThePollTimerAndStoresItsFlags()
         {
             var config = JObject.Parse("{ \"OmenToastNotification\": { \"PollFrequencySec\": 120, \"BlockInFullscreenMode\": true, \"MicrosoftCustomEventEnabled\": false } }");
 
@@ -210,7 +210,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public void J11_ToastActionsRecordDismissOrBlocked()
+        public void ToastActionsRecordDismissOrBlocked()
         {
             foreach (var id in new[] { "clicked-11", "cancel-011", "failed-011" })
             {
@@ -230,7 +230,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public void J12_ScheduledToastWaitsForItsTime()
+        public void ScheduledToastWaitsForItsTime()
         {
             var scheduleAt = DateTime.Now.AddSeconds(2).ToString("HH:mm:ss");
             var content = new OmenNotification { Id = "schedule-12", Title = "Later", ScheduleAt = scheduleAt };
@@ -246,7 +246,7 @@ namespace IXVEVO.Omen.Tests
         [InlineData("12:61:00")]
         [InlineData("noon")]
         [InlineData("00:00:01")]
-        public void J12_MalformedOrPassedTimeToastsAtOnce(string scheduleAt)
+        public void MalformedOrPassedTimeToastsAtOnce(string scheduleAt)
         {
             var content = new OmenNotification { Id = "schedule-bad", Title = "Now", ScheduleAt = scheduleAt };
             TestEnvironment.Helper.SendToast(TestEnvironment.Store("schedule-bad", change: n => n.Content = JsonConvert.SerializeObject(content)));
@@ -260,7 +260,7 @@ namespace IXVEVO.Omen.Tests
         [InlineData("AlarmsOnly", "false", false)]
         [InlineData("Off", "true", false)]
         [InlineData("Off", "false", true)]
-        public void J13_FocusAssistOrLockHoldsToastsWhenBlockingInFullscreen(string focusAssist, string locked, bool shown)
+        public void FocusAssistOrLockHoldsToastsWhenBlockingInFullscreen(string focusAssist, string locked, bool shown)
         {
             NotificationStore.NotificationBlockInFullscreenModeEnabled = true;
             Environment.SetEnvironmentVariable("OMEN_FOCUS_ASSIST", focusAssist);
@@ -277,7 +277,7 @@ namespace IXVEVO.Omen.Tests
         [Theory]
         [InlineData("DisabledForApplication")]
         [InlineData("DisabledForUser")]
-        public void J14_ToastsSwitchedOffRecordTheBlock(string setting)
+        public void ToastsSwitchedOffRecordTheBlock(string setting)
         {
             Environment.SetEnvironmentVariable("OMEN_TOAST_SETTING", setting);
 

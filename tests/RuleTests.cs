@@ -19,7 +19,7 @@ namespace IXVEVO.Omen.Tests
         }
 
         [Fact]
-        public void J15_HighestPriorityFirstThenEachCategorysRule()
+        public void HighestPriorityFirstThenEachCategorysRule()
         {
             var published = new List<string>();
             EventAggregator.GetEvent<PriorityEngineEvent>().Subscribe(toast => published.Add(toast.Item1.ID));
